@@ -1,0 +1,8 @@
+namespace osm2mssql.Library
+{
+    public class Tag
+    {
+        public string Typ { get; set; }
+        public string Value { get; set; }
+    }
+}
