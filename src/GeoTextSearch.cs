@@ -27,9 +27,9 @@ namespace osm2mssql.RestService
                 {
                     cmd.CommandText =
                         "SELECT TOP(20) info, latitude,longitude,line.MakeValid().EnvelopeCenter().Lat, line.MakeValid().EnvelopeCenter().Long FROM tTagText LEFT JOIN tNode on tTagText.NodeId = tNode.id LEFT JOIN tWay on tTagText.WayId = tWay.id WHERE ";
-                    // Splitting on single spaces keeps empty entries, so "main  street" yields
-                    // three words, one of them empty.
-                    var words = searchTerm.Split(' ');
+                    // Splitting on spaces drops empty entries, so "main  street" yields the two
+                    // words "main" and "street": FREETEXT fails on an empty one.
+                    var words = searchTerm.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     var searchAsCondition = string.Join(" AND ", words.Select((x, i) => "FREETEXT(info, @p" + i + ")"));
                     for (int i = 0; i < words.Length; i++)
                     {
