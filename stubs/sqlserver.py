@@ -14,7 +14,7 @@ COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])
 GEOMETHODS = 'Filter|BufferWithTolerance|STDistance|MakeValid|EnvelopeCenter|Lat|Long'
 db = sqlite3.connect(':memory:', check_same_thread=False, isolation_level=None)
 lock = threading.Lock()
-errors = []  # SQLite hides a function's exception text; its message waits here
+errors = []  # SQLite hides a function's exception text: its message waits here
 
 
 def coords(wkt):  # [(lat, lon), ...]; WKT puts longitude first
@@ -103,7 +103,10 @@ def run(sql, params):  # [(column names, rows)] of the statements that return ro
         top = re.search(r'\bTOP\s*\((\d+)\)', statement, re.I)
         if top:
             statement = statement[:top.start()] + statement[top.end():] + ' LIMIT ' + top.group(1)
-        cursor = db.execute(statement, params)
+        try:
+            cursor = db.execute(statement, params)
+        except sqlite3.Error as e:  # with the function's own message where it left one
+            raise ValueError(errors.pop() if errors else str(e))
         if cursor.description:
             sets.append(([d[0] for d in cursor.description], cursor.fetchall()))
     return sets
@@ -207,7 +210,7 @@ class Handler(socketserver.BaseRequestHandler):
                 sets = run(sql, params)
             body, status = b''.join(results(*s) + done(inner, 1) for s in sets), 0
         except Exception as e:
-            message = errors.pop() if errors else str(e)
+            message = str(e)
             body = token(0xaa, struct.pack('<iBBH', 50000, 1, 16, len(message)) + message.encode('utf-16le')
                          + bvarchar('') + bvarchar('') + struct.pack('<i', 1))
             status = 2
