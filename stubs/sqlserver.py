@@ -40,6 +40,11 @@ def envelope_center(g):
     return 'POINT(%r %r)' % ((min(lons) + max(lons)) / 2, (min(lats) + max(lats)) / 2)
 
 
+def within(g, buffer):  # Filter: does g come within the buffer's distance of its point
+    point, d = buffer.split(';')
+    return int(distance(g, point) <= float(d))
+
+
 def freetext(column, text):
     words = set(re.findall(r'\w+', (text or '').lower()))
     if not words:
@@ -51,7 +56,7 @@ def freetext(column, text):
 FUNCTIONS = {
     'STGeomFromText': lambda wkt, srid: wkt,
     'BufferWithTolerance': lambda g, d, tolerance, relative: '%s;%r' % (g, d),  # a point's buffer
-    'Filter': lambda g, buffer: int(distance(g, buffer.split(';')[0]) <= float(buffer.split(';')[1])),
+    'Filter': within,
     'STDistance': distance,
     'MakeValid': lambda g: g,
     'EnvelopeCenter': envelope_center,

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using osm2mssql.Library;
 using Xunit;
 
 namespace osm2mssql.RestService.Tests
